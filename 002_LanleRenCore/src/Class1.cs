@@ -1,0 +1,5 @@
+namespace LanleRen.Core;
+
+public class Class1
+{
+}
