@@ -72,13 +72,13 @@ namespace LanleRen.Services.Services
         }
 
         /// <summary>
-        /// Needs RegisterWrite, while editing needs TransactionWrite, so a role may be able to add
-        /// entries but not change them. Returns the new id, or 0 if the insert, posting or queuing
+        /// Needs CreateTransactions, while editing needs EditTransactions, so a role may be able to
+        /// add entries but not change them. Returns the new id, or 0 if the insert, posting or queuing
         /// throws. The row stays inserted if the later steps fail.
         /// </summary>
         public int SaveRecord(GoldExchangeRecord record, bool isSilver = false)
         {
-            if (!CloudAccessConfig.HasPermission(CloudPermission.RegisterWrite))
+            if (!CloudAccessConfig.HasPermission(CloudPermission.CreateTransactions))
                 throw new UnauthorizedAccessException("This Cloud role has read-only register access.");
             try
             {
@@ -128,7 +128,7 @@ VALUES (@TokenNo, @CustomerName, @HandledBy, @LedgerId, @TransactionType, @RawWe
 
         public bool UpdateRecord(GoldExchangeRecord record)
         {
-            if (!CloudAccessConfig.HasPermission(CloudPermission.TransactionWrite))
+            if (!CloudAccessConfig.HasPermission(CloudPermission.EditTransactions))
                 throw new UnauthorizedAccessException("This Cloud role cannot edit transactions.");
             // Ids come from the database and start above zero, so a record that was never saved is
             // refused before any write.

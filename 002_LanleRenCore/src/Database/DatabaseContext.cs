@@ -361,6 +361,10 @@ public static class DatabaseContext
                     FOREIGN KEY(SaleInvoiceId) REFERENCES SaleInvoices(Id) ON DELETE CASCADE
                 );
             ");
+        try { conn.Execute("ALTER TABLE SaleItems ADD COLUMN PurityPercentage REAL;"); } catch { }
+        try { conn.Execute("ALTER TABLE SaleItems ADD COLUMN FineWeight REAL;"); } catch { }
+        try { conn.Execute("ALTER TABLE SaleItems ADD COLUMN RatePerGram REAL;"); } catch { }
+        try { conn.Execute("ALTER TABLE SaleItems ADD COLUMN MakingCharges REAL;"); } catch { }
 
         conn.Execute(@"
                 CREATE TABLE IF NOT EXISTS TunchEntries (

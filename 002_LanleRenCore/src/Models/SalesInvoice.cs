@@ -51,6 +51,9 @@ namespace LanleRen.Core.Models
         public decimal GrossWeight { get; set; }
         public decimal LessWeight { get; set; }
         public decimal NetWeight { get; set; }
+        public decimal PurityPercentage { get; set; }
+        public decimal FineWeight { get; set; }
+        public decimal RatePerGram { get; set; }
         /// <summary>
         /// A new item is priced at this per-piece rate unless it is set.
         /// </summary>

@@ -1,11 +1,4 @@
 namespace LanleRen.Core.Security;
-public enum CloudRole { Owner, Operator, Accountant }
-public enum CloudPermission
-{
-    ViewDashboard, ViewRegister, CreateTransactions, SetOpeningBalances, SetRates,
-    ManagePartyMaster, ManageMasters, ManageBookings, CreateSale, CreatePurchase,
-    RecordReceiptOrPayment, ViewReports, Settings, UpdateCloudSync, ManageRefinery, ManageCards
-}
 public static class CloudAccessConfig
 {
     public static DataMode CurrentDataMode { get; set; } = DataMode.Offline;
