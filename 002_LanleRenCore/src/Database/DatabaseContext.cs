@@ -520,6 +520,24 @@ public static class DatabaseContext
             ");
         try { conn.Execute("ALTER TABLE CurrentMasterRates ADD COLUMN CloudClientId TEXT NOT NULL DEFAULT '';"); } catch { }
 
+        // The single live-rates settings row: the chosen MCX contracts, live (1) or fixed (0)
+        // pricing, the premiums and the last fetched prices. New databases start in fixed mode.
+        conn.Execute(@"
+                CREATE TABLE IF NOT EXISTS LiveRateSettings (
+                    Id INTEGER PRIMARY KEY CHECK(Id=1),
+                    GoldExpiry TEXT NOT NULL DEFAULT '',
+                    SilverExpiry TEXT NOT NULL DEFAULT '',
+                    UseLivePricing INTEGER NOT NULL DEFAULT 0,
+                    GoldLastPrice REAL NOT NULL DEFAULT 0,
+                    SilverLastPrice REAL NOT NULL DEFAULT 0,
+                    GoldPurchasePremium REAL NOT NULL DEFAULT 0,
+                    GoldSalePremium REAL NOT NULL DEFAULT 0,
+                    SilverPurchasePremium REAL NOT NULL DEFAULT 0,
+                    SilverSalePremium REAL NOT NULL DEFAULT 0
+                );
+                INSERT OR IGNORE INTO LiveRateSettings (Id) VALUES (1);
+            ");
+
         conn.Execute(@"
                 CREATE TABLE IF NOT EXISTS MasterRates (
                     Id INTEGER PRIMARY KEY AUTOINCREMENT,
