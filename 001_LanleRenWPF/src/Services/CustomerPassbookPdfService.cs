@@ -53,8 +53,9 @@ namespace LanleRen.WPF.Services
 
         private static void WritePdf(string path, List<string> lines)
         {
-            // The lines are split into pages of 48.
-            var pages = lines.Select((line, i) => new { line, i }).GroupBy(x => x.i / 48).Select(g => g.Select(x => x.line).ToList()).ToList();
+            // The lines are split into pages of 45: from y=560 with 12-point leading, the 45th line
+            // lands at y=32, still inside the bottom margin of the 595-point page.
+            var pages = lines.Select((line, i) => new { line, i }).GroupBy(x => x.i / 45).Select(g => g.Select(x => x.line).ToList()).ToList();
             // Each object's number is its list index + 1: catalog 1, pages 2 and font 3. The pages
             // object starts as a placeholder because the page ids are not known yet.
             var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", string.Empty, "<< /Type /Font /Subtype /Type1 /BaseFont /Courier >>" };
