@@ -308,7 +308,7 @@ namespace LanleRen.WPF
                         e.Handled = true; 
                         break;
                     case System.Windows.Input.Key.F6: 
-                        NavigateTo("DASHBOARD"); 
+                        NavigateTo("GOLD_EXCHANGE"); 
                         e.Handled = true; 
                         break;
                     case System.Windows.Input.Key.F7: 
@@ -326,15 +326,15 @@ namespace LanleRen.WPF
         private void ApplyEditionPermissions()
         {
             var edition = Core.Security.ModuleLicenseConfig.CurrentEdition;
-            bool isPro = edition == Core.Security.SoftwareEdition.PRO;
+            bool isPro = edition == Core.Security.SoftwareEdition.Pro;
 
             if (TxtEditionBadge != null)
             {
                 // Any edition that is neither BASIC nor STANDARD is labelled PRO.
                 TxtEditionBadge.Text = edition switch
                 {
-                    Core.Security.SoftwareEdition.BASIC => "BASIC EDITION",
-                    Core.Security.SoftwareEdition.STANDARD => "STANDARD EDITION",
+                    Core.Security.SoftwareEdition.Basic => "BASIC EDITION",
+                    Core.Security.SoftwareEdition.Standard => "STANDARD EDITION",
                     _ => "PRO EDITION"
                 };
             }
@@ -528,12 +528,12 @@ namespace LanleRen.WPF
                     if (TxtPageTitle != null) TxtPageTitle.Text = "METAL EXCHANGE (DAILY TOKEN) (Ctrl+F6)";
                     break;
                 case "TAGS":
-                    Dialogs.AutoCloseNoticeWindow.ShowNotice(this, "Under Construction", "Tag / Barcode is currently under construction.");
+                    Dialogs.NotificationToast.ShowToast(this, "Under Construction", "Tag / Barcode is currently under construction.");
                     // Tag and Card only show a notice. The current page and its highlight stay as
                     // they were.
                     return;
                 case "CARDS":
-                    Dialogs.AutoCloseNoticeWindow.ShowNotice(this, "Under Construction", "Guarantee Card is currently under construction.");
+                    Dialogs.NotificationToast.ShowToast(this, "Under Construction", "Guarantee Card is currently under construction.");
                     return;
             }
 
@@ -599,7 +599,7 @@ namespace LanleRen.WPF
             var edition = Core.Security.ModuleLicenseConfig.CurrentEdition;
             // Only the PRO edition counts badge clicks. Other editions ignore them, and the
             // counter keeps its value.
-            if (edition != Core.Security.SoftwareEdition.PRO)
+            if (edition != Core.Security.SoftwareEdition.Pro)
             {
                 return;
             }

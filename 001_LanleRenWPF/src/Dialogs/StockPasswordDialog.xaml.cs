@@ -47,10 +47,9 @@ namespace LanleRen.WPF.Dialogs
 
         private void VerifyPassword()
         {
-            var enteredHash = ComputeSha256Hash(TxtPassword.Password ?? string.Empty);
-            // The comparison is against the lowercase hex SHA-256 of the UTF-8 password. It
-            // ignores case, so a stored hash in uppercase also matches.
-            if (string.Equals(enteredHash, "<STOCK_PASSWORD_SHA256_HASH>", StringComparison.OrdinalIgnoreCase))
+            // The entered password is checked against the master password stored in
+            // AppSecuritySettings.
+            if (new LanleRen.Services.Services.MasterSecurityService().Verify(TxtPassword.Password ?? string.Empty))
             {
                 TxtError.Visibility = Visibility.Collapsed;
                 this.DialogResult = true;

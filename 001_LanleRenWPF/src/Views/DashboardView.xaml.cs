@@ -35,8 +35,8 @@ public partial class DashboardView : UserControl
             // Gold and silver records are fetched separately and merged, so the entry counts cover
             // both metals.
             var records = metalExchangeService
-                .GetAllRecords(includeSilver: false)
-                .Concat(metalExchangeService.GetAllRecords(includeSilver: true))
+                .GetAllRecords(isSilver: false)
+                .Concat(metalExchangeService.GetAllRecords(isSilver: true))
                 .ToList();
 
             var today = DateTime.Today;

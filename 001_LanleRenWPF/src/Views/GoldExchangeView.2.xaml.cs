@@ -1134,6 +1134,17 @@ namespace LanleRen.WPF.Views
             CalculateExchange();
         }
 
+        /// <summary>
+        /// Walks up the visual tree from the child to the nearest T, or null when there is none.
+        /// </summary>
+        private static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = System.Windows.Media.VisualTreeHelper.GetParent(child);
+            while (parent != null && parent is not T)
+                parent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
+            return parent as T;
+        }
+
         private void CalculateExchange_TextChanged(object sender, TextChangedEventArgs e)
         {
             CalculateExchange();
@@ -1879,7 +1890,7 @@ namespace LanleRen.WPF.Views
             var text =
                 $"{centerName}\nOwner: {owner}\n{address}\nMobile: {mobile}\n" +
                 $"--------------------------------\n{metalName} TOKEN RECEIPT\n--------------------------------\n" +
-                $"Token: {record.TokenNo}\nDate: {record.EntryDate:dd-MM-yyyy hh:mm tt}\n" +
+                $"Token: {record.TokenNo}\nDate: {record.EntryTime:dd-MM-yyyy hh:mm tt}\n" +
                 $"Customer: {record.CustomerName}\nRaw Wt: {record.RawWeight:F3} g\nTunch: {record.TunchPercent:F2}%\n" +
                 $"Fine Yield: {record.FineGold:F3} g\nFine Paid: {record.FinePaid:F3} g\n" +
                 $"Metal Amount: Rs. {record.Amount:N2}\nCharges: Rs. {record.Charges:N2}\n{mainCashLabel}: Rs. {record.TotalPaidCash:N2}\n" +
