@@ -32,5 +32,19 @@ namespace LanleRen.Services.Services
             // every listed column must match a TunchEntry property name.
             return connection.ExecuteScalar<int>(sql, entry);
         }
+
+        /// <summary>
+        /// Stores a dispatched refinery batch and returns its generated Id. The insert trigger
+        /// queues the row for cloud sync.
+        /// </summary>
+        public int SaveRefineryBatch(RefineryBatch batch)
+        {
+            using var connection = DatabaseContext.GetConnection();
+            return connection.ExecuteScalar<int>(@"
+                INSERT INTO RefineryBatches
+                (BatchNo, RefineryName, DispatchDate, DispatchedRawWeight, ExpectedFineWeight, ReceivedFineWeight, MeltingLossWeight, MeltingFee, Status, IsSilver)
+                VALUES
+                (@BatchNo, @RefineryName, @DispatchDate, @DispatchedRawWeight, @ExpectedFineWeight, @ReceivedFineWeight, @MeltingLossWeight, @MeltingFee, @Status, @IsSilver) RETURNING Id", batch);
+        }
     }
 }

@@ -2003,7 +2003,7 @@ namespace LanleRen.WPF.Views
 
         /// <summary>
         /// Marks the chosen exchange tokens as dispatched, in memory and in the database, which
-        /// takes them out of raw stock. The batch row has negative weights and type "Refinery
+        /// takes them out of raw stock, and stores the batch in RefineryBatches. The batch row has negative weights and type "Refinery
         /// Dispatch", which the live totals do not match, so it moves no figure there.
         /// </summary>
         private void DispatchRefineryBatch_Click(object sender, RoutedEventArgs e)
@@ -2042,6 +2042,16 @@ namespace LanleRen.WPF.Views
                 // Saved directly through the service, so it does not touch edit state or the token
                 // counters.
                 _exchangeService.SaveRecord(batchRecord, isSilver);
+                // The batch itself is stored too, so the Refinery / Melting report lists it.
+                new RefineryService().SaveRefineryBatch(new RefineryBatch
+                {
+                    BatchNo = dialog.BatchNo,
+                    RefineryName = "IN-HOUSE REFINERY",
+                    DispatchedRawWeight = dialog.DispatchedRawWeight,
+                    ExpectedFineWeight = dialog.DispatchedFineWeight,
+                    Status = "IN REFINERY",
+                    IsSilver = isSilver
+                });
                 sourceRecords.Add(batchRecord);
                 CalculateLiveStockAndCash();
             }
