@@ -13,6 +13,7 @@ public sealed class CompanyCreationWindow : Window
 {
     private readonly CompanyProfile _profile;
     private readonly Grid _form = new() { Margin = new Thickness(20) };
+    private readonly List<(TextBox Box, Action<string> Set)> _fields = new();
     private readonly ComboBox _state = new() { ItemsSource = StatesMaster.AllStates, Margin = new Thickness(0, 3, 0, 3) };
 
     public CompanyCreationWindow(CompanyProfile profile)
@@ -21,22 +22,22 @@ public sealed class CompanyCreationWindow : Window
         Title = "Company Profile"; Width = 520; Height = 680; WindowStartupLocation = WindowStartupLocation.CenterOwner; ResizeMode = ResizeMode.NoResize;
         _form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
         _form.ColumnDefinitions.Add(new ColumnDefinition());
-        var name = Field("Company Name *", profile.CompanyName);
-        var owner = Field("Owner Name", profile.OwnerName);
-        var licence = Field("Hallmark Licence No", profile.HallmarkLicenseNo);
-        var address = Field("Address", profile.Address);
-        var mobile = Field("Mobile", profile.Mobile);
-        var email = Field("Email", profile.Email);
-        var gstin = Field("GSTIN", profile.GSTIN);
+        var name = Field("Company Name *", profile.CompanyName, v => profile.CompanyName = v);
+        Field("Owner Name", profile.OwnerName, v => profile.OwnerName = v);
+        Field("Hallmark Licence No", profile.HallmarkLicenseNo, v => profile.HallmarkLicenseNo = v);
+        Field("Address", profile.Address, v => profile.Address = v);
+        Field("Mobile", profile.Mobile, v => profile.Mobile = v);
+        Field("Email", profile.Email, v => profile.Email = v);
+        Field("GSTIN", profile.GSTIN, v => profile.GSTIN = v);
         Row("State", _state);
         _state.SelectedItem = StatesMaster.AllStates.FirstOrDefault(x => x.StateCode == profile.HomeStateCode);
-        var year = Field("Financial Year", profile.FinancialYear);
-        var currency = Field("Currency Symbol", profile.CurrencySymbol);
-        var bank = Field("Bank Name", profile.BankName);
-        var branch = Field("Bank Branch", profile.BankBranch);
-        var account = Field("Bank Account No", profile.BankAccountNo);
-        var ifsc = Field("Bank IFSC Code", profile.BankIFSCCode);
-        var logo = Field("Logo Path", profile.LogoPath);
+        Field("Financial Year", profile.FinancialYear, v => profile.FinancialYear = v);
+        Field("Currency Symbol", profile.CurrencySymbol, v => profile.CurrencySymbol = v);
+        Field("Bank Name", profile.BankName, v => profile.BankName = v);
+        Field("Bank Branch", profile.BankBranch, v => profile.BankBranch = v);
+        Field("Bank Account No", profile.BankAccountNo, v => profile.BankAccountNo = v);
+        Field("Bank IFSC Code", profile.BankIFSCCode, v => profile.BankIFSCCode = v);
+        Field("Logo Path", profile.LogoPath, v => profile.LogoPath = v);
 
         var save = new Button { Content = "Save Profile", Padding = new Thickness(14, 6, 14, 6), HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0), IsDefault = true };
         save.Click += (_, _) =>
@@ -47,11 +48,8 @@ public sealed class CompanyCreationWindow : Window
                 name.Focus();
                 return;
             }
-            _profile.CompanyName = name.Text.Trim(); _profile.OwnerName = owner.Text.Trim(); _profile.HallmarkLicenseNo = licence.Text.Trim();
-            _profile.Address = address.Text.Trim(); _profile.Mobile = mobile.Text.Trim(); _profile.Email = email.Text.Trim(); _profile.GSTIN = gstin.Text.Trim();
+            foreach (var (box, set) in _fields) set(box.Text.Trim());
             if (_state.SelectedItem is StateItem state) { _profile.StateName = state.StateName; _profile.HomeStateCode = state.StateCode; }
-            _profile.FinancialYear = year.Text.Trim(); _profile.CurrencySymbol = currency.Text.Trim(); _profile.BankName = bank.Text.Trim(); _profile.BankBranch = branch.Text.Trim();
-            _profile.BankAccountNo = account.Text.Trim(); _profile.BankIFSCCode = ifsc.Text.Trim(); _profile.LogoPath = logo.Text.Trim();
             try
             {
                 _profile.Id = new CompanyService().SaveCompanyProfile(_profile);
@@ -66,10 +64,14 @@ public sealed class CompanyCreationWindow : Window
         Content = new ScrollViewer { Content = _form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
-    private TextBox Field(string label, string value)
+    /// <summary>
+    /// Adds a labelled box for one profile text; Save writes the trimmed text back through set.
+    /// </summary>
+    private TextBox Field(string label, string value, Action<string> set)
     {
         var box = new TextBox { Text = value, Margin = new Thickness(0, 3, 0, 3), Padding = new Thickness(3) };
         Row(label, box);
+        _fields.Add((box, set));
         return box;
     }
 

@@ -73,8 +73,8 @@ namespace LanleRen.Services.Services
 
         /// <summary>
         /// Needs CreateTransactions, while editing needs EditTransactions, so a role may be able to
-        /// add entries but not change them. Returns the new id, or 0 if the insert, posting or queuing
-        /// throws. The row stays inserted if the later steps fail.
+        /// add entries but not change them. Returns the new id, or 0 if the insert, posting or
+        /// queuing throws. The row stays inserted if the later steps fail.
         /// </summary>
         public int SaveRecord(GoldExchangeRecord record, bool isSilver = false)
         {

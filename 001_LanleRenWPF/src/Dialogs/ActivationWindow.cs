@@ -19,7 +19,6 @@ public class ActivationWindow : Window{
     p.Children.Add(new TextBox{Text=ActivationLicenseService.GetMachineCode(),IsReadOnly=true,Padding=new Thickness(4),Margin=new Thickness(0,4,0,10)});
     p.Children.Add(new TextBlock{Text="Activation code",FontWeight=FontWeights.SemiBold});p.Children.Add(_code);p.Children.Add(_error);
     var activate=new Button{Content="Activate",IsDefault=true,Padding=new Thickness(16,8,16,8),HorizontalAlignment=HorizontalAlignment.Right,Background=new SolidColorBrush(Color.FromRgb(37,99,235)),Foreground=Brushes.White,BorderThickness=new Thickness(0)};
-    // The server call blocks for up to its timeout, so the button is disabled while it runs.
-    activate.Click+=(_,_)=>{activate.IsEnabled=false;try{if(ActivationLicenseService.TryActivate(_code.Text,out _,out var error)){DialogResult=true;return;}_error.Text=error;}finally{activate.IsEnabled=true;}};
+    activate.Click+=(_,_)=>{if(ActivationLicenseService.TryActivate(_code.Text,out _,out var error))DialogResult=true;else _error.Text=error;};
     p.Children.Add(activate);Content=p;Loaded+=(_,_)=>_code.Focus();}
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Windows;
 
 namespace LanleRen.WPF.Dialogs
@@ -61,21 +59,6 @@ namespace LanleRen.WPF.Dialogs
                 TxtPassword.Password = string.Empty;
                 TxtPassword.Focus();
             }
-        }
-
-        /// <summary>
-        /// Returns 64 lowercase hex characters, two for each byte of the 32-byte digest.
-        /// </summary>
-        private static string ComputeSha256Hash(string rawData)
-        {
-            using var sha256Hash = SHA256.Create();
-            byte[] bytes = sha256Hash.ComputeHash(Encoding.UTF8.GetBytes(rawData));
-            var builder = new StringBuilder();
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                builder.Append(bytes[i].ToString("x2"));
-            }
-            return builder.ToString();
         }
     }
 }

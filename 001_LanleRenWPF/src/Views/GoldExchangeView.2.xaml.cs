@@ -2003,8 +2003,9 @@ namespace LanleRen.WPF.Views
 
         /// <summary>
         /// Marks the chosen exchange tokens as dispatched, in memory and in the database, which
-        /// takes them out of raw stock, and stores the batch in RefineryBatches. The batch row has negative weights and type "Refinery
-        /// Dispatch", which the live totals do not match, so it moves no figure there.
+        /// takes them out of raw stock, and stores the batch in RefineryBatches. The batch row
+        /// has negative weights and type "Refinery Dispatch", which the live totals do not match,
+        /// so it moves no figure there.
         /// </summary>
         private void DispatchRefineryBatch_Click(object sender, RoutedEventArgs e)
         {
