@@ -25,7 +25,14 @@ public class SchemaAndLedgerTests
 
         TestDatabase.Execute("UPDATE HuidSettings SET StaffCopyDelaySeconds=9 WHERE Id=1");
         TestDatabase.Execute("UPDATE CurrentMasterRates SET GoldSaleRate=73000 WHERE Id=1");
+        TestDatabase.Execute("INSERT INTO CustomerLedgerTransactions (LedgerId, TransactionDate, TokenNo, Particulars, Rate, FineWeight) VALUES (1, '2026-12-01 10:00:00', 'MANUAL-1', 'Metal Jama (Credit)', 72000, 1.5)");
+        var ledgers = new LedgerService();
+        int andhra = ledgers.SaveLedger(new CustomerLedger { LedgerName = "Vizag Gold House", StateName = "Andhra Pradesh", StateCode = "28" });
+        int ladakh = ledgers.SaveLedger(new CustomerLedger { LedgerName = "Leh Silver Works", StateName = "Ladakh", StateCode = "37" });
         DatabaseContext.InitializeDatabase();
+
+        Assert.Equal((72000d, 1.5d), (TestDatabase.Scalar<double>("SELECT Rate FROM CustomerLedgerTransactions WHERE TokenNo='MANUAL-1'"), TestDatabase.Scalar<double>("SELECT FineWeight FROM CustomerLedgerTransactions WHERE TokenNo='MANUAL-1'")));
+        Assert.Equal(("37", "38"), (ledgers.GetLedgerById(andhra)!.StateCode, ledgers.GetLedgerById(ladakh)!.StateCode));
 
         Assert.Equal(9L, TestDatabase.Scalar<long>("SELECT StaffCopyDelaySeconds FROM HuidSettings WHERE Id=1"));
         Assert.Equal(73000d, TestDatabase.Scalar<double>("SELECT GoldSaleRate FROM CurrentMasterRates WHERE Id=1"));

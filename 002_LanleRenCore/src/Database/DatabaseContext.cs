@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Data.Sqlite;
 using Dapper; 
+using LanleRen.Core.Models;
 
 namespace LanleRen.Core.Database;
 
@@ -197,6 +198,10 @@ public static class DatabaseContext
         // Rows not yet synced all hold CloudClientId '' from the column default. The partial index
         // keeps uniqueness only among assigned ids, so many unsynced rows can share ''.
         try { conn.Execute("CREATE UNIQUE INDEX IF NOT EXISTS IX_CustomerLedgers_CloudClientId ON CustomerLedgers(CloudClientId) WHERE CloudClientId<>'';"); } catch { }
+        // Codes saved from an older state list (Andhra Pradesh 28, Ladakh 37) are brought in line
+        // with StatesMaster by state name, so the party's state still selects and prints its code.
+        conn.Execute("UPDATE CustomerLedgers SET StateCode=@StateCode WHERE StateName=@StateName AND StateCode<>@StateCode;", StatesMaster.AllStates);
+        conn.Execute("UPDATE CompanyProfiles SET HomeStateCode=@StateCode WHERE StateName=@StateName AND HomeStateCode<>@StateCode;", StatesMaster.AllStates);
 
         conn.Execute(@"
                 CREATE TABLE IF NOT EXISTS HuidReceivingRecords (
@@ -450,8 +455,8 @@ public static class DatabaseContext
         // This runs on every start and overwrites Rate and FineWeight on every ledger transaction
         // from its source metal entry. FineWeight takes ABS(FinePaid) when it is non-zero,
         // otherwise ABS(FineGold). For example, FinePaid -2.5 and FineGold 3 gives 2.5. Rows with
-        // no matching SourceMetalEntryId get 0 for both.
-        try { conn.Execute("UPDATE CustomerLedgerTransactions SET Rate = COALESCE((SELECT GoldRate FROM MetalExchangeEntries WHERE MetalExchangeEntries.Id = CustomerLedgerTransactions.SourceMetalEntryId), 0), FineWeight = COALESCE((SELECT CASE WHEN ABS(FinePaid) > 0 THEN ABS(FinePaid) ELSE ABS(FineGold) END FROM MetalExchangeEntries WHERE MetalExchangeEntries.Id = CustomerLedgerTransactions.SourceMetalEntryId), 0);"); } catch { }
+        // no matching SourceMetalEntryId, such as manual entries, keep their own values.
+        try { conn.Execute("UPDATE CustomerLedgerTransactions SET Rate = COALESCE((SELECT GoldRate FROM MetalExchangeEntries WHERE MetalExchangeEntries.Id = CustomerLedgerTransactions.SourceMetalEntryId), 0), FineWeight = COALESCE((SELECT CASE WHEN ABS(FinePaid) > 0 THEN ABS(FinePaid) ELSE ABS(FineGold) END FROM MetalExchangeEntries WHERE MetalExchangeEntries.Id = CustomerLedgerTransactions.SourceMetalEntryId), 0) WHERE SourceMetalEntryId IN (SELECT Id FROM MetalExchangeEntries);"); } catch { }
         try { conn.Execute("UPDATE CustomerLedgerTransactions SET Rate = COALESCE((SELECT GoldRate FROM MetalExchangeEntries WHERE MetalExchangeEntries.Id = CustomerLedgerTransactions.SourceMetalEntryId), 0) WHERE Rate IS NULL OR Rate = 0;"); } catch { }
         try { conn.Execute("ALTER TABLE MetalExchangeEntries ADD COLUMN EntryTime TEXT;"); } catch { }
         try { conn.Execute("ALTER TABLE MetalExchangeEntries ADD COLUMN CloudClientId TEXT NOT NULL DEFAULT '';"); } catch { }

@@ -48,7 +48,7 @@ namespace LanleRen.Core.Models
             new StateItem { StateCode = "24", StateName = "Gujarat" },
             new StateItem { StateCode = "26", StateName = "Dadra & Nagar Haveli and Daman & Diu" },
             new StateItem { StateCode = "27", StateName = "Maharashtra" },
-            new StateItem { StateCode = "28", StateName = "Andhra Pradesh" },
+            new StateItem { StateCode = "37", StateName = "Andhra Pradesh" },
             new StateItem { StateCode = "29", StateName = "Karnataka" },
             new StateItem { StateCode = "30", StateName = "Goa" },
             new StateItem { StateCode = "31", StateName = "Lakshadweep" },
@@ -57,7 +57,7 @@ namespace LanleRen.Core.Models
             new StateItem { StateCode = "34", StateName = "Puducherry" },
             new StateItem { StateCode = "35", StateName = "Andaman & Nicobar Islands" },
             new StateItem { StateCode = "36", StateName = "Telangana" },
-            new StateItem { StateCode = "37", StateName = "Ladakh" }
+            new StateItem { StateCode = "38", StateName = "Ladakh" }
         };
 
         // Sorted A-Z by StateName
