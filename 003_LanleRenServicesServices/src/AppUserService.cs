@@ -31,7 +31,7 @@ public sealed class AppUserService
         var u = conn.QueryFirstOrDefault<AppUser>(
             "SELECT Id, UserName, Role, PasswordHash, IsActive FROM AppUsers WHERE UserName=@name COLLATE NOCASE LIMIT 1",
             new { name = userName?.Trim() ?? string.Empty });
-        if (u is null || !u.IsActive || !FixedTimeEquals(u.PasswordHash, Hash(password)))
+        if (u is null || !u.IsActive || !FixedTimeEquals(u.PasswordHash, Hash(password, u.PasswordHash)))
         {
             return false;
         }
@@ -82,8 +82,19 @@ public sealed class AppUserService
         }
     }
 
-    public static string Hash(string raw)
+    /// <summary>
+    /// Without a stored hash, a new random salt gives "pbkdf2$salt$key" (PBKDF2-SHA256, hex), so
+    /// equal passwords never share a hash. With one, the password is hashed the same way for the
+    /// comparison: with its salt, or as plain SHA-256 hex for a hash saved before salting.
+    /// </summary>
+    public static string Hash(string raw, string? stored = null)
     {
+        var parts = (stored ?? string.Empty).Split('$');
+        if (stored is null || (parts.Length == 3 && parts[0] == "pbkdf2"))
+        {
+            var salt = stored is null ? RandomNumberGenerator.GetBytes(16) : Convert.FromHexString(parts[1]);
+            return "pbkdf2$" + Convert.ToHexString(salt) + "$" + Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(raw ?? string.Empty, salt, 600_000, HashAlgorithmName.SHA256, 32));
+        }
         using var sha = SHA256.Create();
         return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(raw ?? string.Empty))).ToLowerInvariant();
     }

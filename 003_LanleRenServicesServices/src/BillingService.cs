@@ -37,6 +37,17 @@ public class BillingService
 
                 invoice.Id = conn.ExecuteScalar<int>(insertInvoiceSql, invoice, transaction);
             }
+            else
+            {
+                // A saved invoice is updated in place and its items are written again below.
+                conn.Execute(@"
+                        UPDATE SaleInvoices SET InvoiceNumber=@InvoiceNumber, InvoiceDate=@InvoiceDate, CustomerName=@CustomerName,
+                         CustomerMobile=@CustomerMobile, CustomerGstin=@CustomerGstin, TotalGrossWeight=@TotalGrossWeight,
+                         TotalLessWeight=@TotalLessWeight, TotalNetWeight=@TotalNetWeight, TotalFineWeight=@TotalFineWeight,
+                         TaxableAmount=@TaxableAmount, CGSTAmount=@CGSTAmount, SGSTAmount=@SGSTAmount, IGSTAmount=@IGSTAmount,
+                         GrandTotal=@GrandTotal, InvoiceType=@InvoiceType, PaymentStatus=@PaymentStatus WHERE Id=@Id", invoice, transaction);
+                conn.Execute("DELETE FROM SaleItems WHERE SaleInvoiceId=@Id", invoice, transaction);
+            }
 
             foreach (var item in invoice.Items)
             {

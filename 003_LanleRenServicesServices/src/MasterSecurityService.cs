@@ -13,7 +13,7 @@ public sealed class MasterSecurityService
         var hash = conn.QueryFirstOrDefault<string>("SELECT MasterPasswordHash FROM AppSecuritySettings WHERE Id=1");
         // A missing or blank stored hash makes every password fail, so nothing verifies until a
         // hash is stored.
-        return !string.IsNullOrWhiteSpace(hash) && FixedTimeEquals(hash, AppUserService.Hash(password));
+        return !string.IsNullOrWhiteSpace(hash) && FixedTimeEquals(hash, AppUserService.Hash(password, hash));
     }
 
     public void ChangeMasterPassword(string currentPassword, string newPassword, string confirmPassword)

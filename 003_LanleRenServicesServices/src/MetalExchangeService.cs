@@ -74,17 +74,19 @@ namespace LanleRen.Services.Services
         /// <summary>
         /// Needs CreateTransactions, while editing needs EditTransactions, so a role may be able to
         /// add entries but not change them. Returns the new id, or 0 if the insert, posting or
-        /// queuing throws. The row stays inserted if the later steps fail.
+        /// queuing throws. When a later step fails, the inserted row and its ledger entry are
+        /// removed again and the record's Id goes back to 0, so a retry saves it only once.
         /// </summary>
         public int SaveRecord(GoldExchangeRecord record, bool isSilver = false)
         {
             if (!CloudAccessConfig.HasPermission(CloudPermission.CreateTransactions))
                 throw new UnauthorizedAccessException("This Cloud role has read-only register access.");
+            int newId = 0;
             try
             {
                 using (var conn = DatabaseContext.GetConnection())
                 {
-                    int newId = conn.ExecuteScalar<int>(@"INSERT INTO MetalExchangeEntries (TokenNo, CustomerName, HandledBy, LedgerId, TransactionType, RawWeight, TunchPercent, FineGold, FinePaid, GoldRate, Amount, Charges, TotalPaidCash, BankAmount, AdvanceAdjusted, BookingReference, PaymentMode, IsSilver, IsDispatchedToRefinery, EntryDate, EntryTime)
+                    newId = conn.ExecuteScalar<int>(@"INSERT INTO MetalExchangeEntries (TokenNo, CustomerName, HandledBy, LedgerId, TransactionType, RawWeight, TunchPercent, FineGold, FinePaid, GoldRate, Amount, Charges, TotalPaidCash, BankAmount, AdvanceAdjusted, BookingReference, PaymentMode, IsSilver, IsDispatchedToRefinery, EntryDate, EntryTime)
 VALUES (@TokenNo, @CustomerName, @HandledBy, @LedgerId, @TransactionType, @RawWeight, @TunchPercent, @FineGold, @FinePaid, @GoldRate, @Amount, @Charges, @TotalPaidCash, @BankAmount, @AdvanceAdjusted, @BookingReference, @PaymentMode, @IsSilver, @IsDispatchedToRefinery, @EntryDate, @EntryTime) RETURNING Id", new
                     {
                         record.TokenNo,
@@ -122,6 +124,12 @@ VALUES (@TokenNo, @CustomerName, @HandledBy, @LedgerId, @TransactionType, @RawWe
             }
             catch
             {
+                if (newId > 0)
+                {
+                    record.Id = 0;
+                    using var conn = DatabaseContext.GetConnection();
+                    conn.Execute("DELETE FROM CustomerLedgerTransactions WHERE SourceMetalEntryId=@newId; DELETE FROM MetalExchangeEntries WHERE Id=@newId;", new { newId });
+                }
                 return 0;
             }
         }

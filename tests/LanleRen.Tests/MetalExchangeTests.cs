@@ -49,6 +49,12 @@ public class MetalExchangeTests
         Assert.Equal(1L, TestDatabase.Scalar<long>("SELECT COUNT(*) FROM CustomerLedgerTransactions WHERE SourceMetalEntryId=@goldId", new { goldId }));
         Assert.False(_service.UpdateRecord(Entry("REG-X", "Nobody", "Sale")));
 
+        var unposted = Entry("REG-2", "Register Party", "Sale", finePaid: 1m, ledgerId: ledgerId);
+        unposted.PaymentMode = null!;
+        Assert.Equal(0, _service.SaveRecord(unposted));
+        Assert.Equal(0, unposted.Id);
+        Assert.Equal(0L, TestDatabase.Scalar<long>("SELECT COUNT(*) FROM MetalExchangeEntries WHERE TokenNo='REG-2'"));
+
         _service.MarkTokenAsDispatched("REG-1", isSilver: false);
         Assert.True(_service.GetAllRecords(false).Single(r => r.Id == goldId).IsDispatchedToRefinery);
         Assert.False(_service.GetAllRecords(true).Single(r => r.Id == silverId).IsDispatchedToRefinery);

@@ -26,6 +26,13 @@ public class RecordsTests
         Assert.Equal(3.847m, saved.Items[0].FineWeight);
         Assert.Equal(7300m, saved.Items[0].RatePerGram);
         Assert.Equal(75m, saved.Items[1].PurityPercentage);
+
+        invoice.GrandTotal = 4500m;
+        invoice.Items.RemoveAt(1);
+        Assert.Equal(id, service.SaveInvoice(invoice));
+        var edited = Assert.Single(service.GetAllInvoices(), i => i.InvoiceNumber == "INV-2026-001");
+        Assert.Equal(4500m, edited.GrandTotal);
+        Assert.Equal("Ring", Assert.Single(edited.Items).ItemName);
     }
 
     [Fact]

@@ -21,6 +21,9 @@ public class SecurityTests
         Assert.True(service.Verify("Accounts-Clerk", "ledger#42", out var user));
         Assert.Equal(AppUserService.Accounts, user!.Role);
         Assert.False(service.Verify("accounts-clerk", "ledger#43", out _));
+        service.SaveUser("exchange-desk", AppUserService.Exchange, "ledger#42");
+        Assert.True(service.Verify("exchange-desk", "ledger#42", out _));
+        Assert.NotEqual(TestDatabase.Scalar<string>("SELECT PasswordHash FROM AppUsers WHERE UserName='accounts-clerk'"), TestDatabase.Scalar<string>("SELECT PasswordHash FROM AppUsers WHERE UserName='exchange-desk'"));
         TestDatabase.Execute("UPDATE AppUsers SET IsActive=0 WHERE UserName=@name", new { name = "accounts-clerk" });
         Assert.False(service.Verify("accounts-clerk", "ledger#42", out _));
 
@@ -31,8 +34,11 @@ public class SecurityTests
     [Fact]
     public void MasterPassword_VerifiesAndChangesOnlyWithValidInput()
     {
-        TestDatabase.Execute("UPDATE AppSecuritySettings SET MasterPasswordHash=@hash WHERE Id=1", new { hash = AppUserService.Hash("Master#2026") });
         var service = new MasterSecurityService();
+        // A hash stored before salting, as plain SHA-256 hex, still verifies.
+        TestDatabase.Execute("UPDATE AppSecuritySettings SET MasterPasswordHash=@hash WHERE Id=1", new { hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("Master#2026"u8)).ToLowerInvariant() });
+        Assert.True(service.Verify("Master#2026"));
+        TestDatabase.Execute("UPDATE AppSecuritySettings SET MasterPasswordHash=@hash WHERE Id=1", new { hash = AppUserService.Hash("Master#2026") });
         Assert.True(service.Verify("Master#2026"));
         Assert.False(service.Verify("master#2026"));
 
