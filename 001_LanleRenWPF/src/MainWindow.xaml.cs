@@ -22,6 +22,7 @@ namespace LanleRen.WPF
         private int _editionBadgeClickCount;
         private System.DateTime _lastEditionBadgeClickUtc;
         private bool _isSidebarCollapsed;
+        private System.Windows.Threading.DispatcherTimer? _headerClockTimer;
 
         public MainWindow()
         {
@@ -266,7 +267,9 @@ namespace LanleRen.WPF
                 TxtHeaderDate.Text = System.DateTime.Now.ToString("dd-MMM-yyyy  🕒 hh:mm:ss tt");
             }
 
-            System.Windows.Threading.DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
+            // A reload replaces the running clock instead of starting another beside it.
+            _headerClockTimer?.Stop();
+            System.Windows.Threading.DispatcherTimer timer = _headerClockTimer = new System.Windows.Threading.DispatcherTimer();
             timer.Interval = System.TimeSpan.FromSeconds(1);
             timer.Tick += (s, e) => 
             {

@@ -299,8 +299,8 @@ namespace LanleRen.WPF.Dialogs
 
                 string commodity = selectedToken.IsSilver ? "SILVER" : "GOLD";
                 // The cash and bank direction uses the same FinePaid-over-FineGold rule as the
-                // exchange cash balance, but it is applied to every transaction type.
-                bool isIncomeCash = selectedToken.FinePaid > selectedToken.FineGold;
+                // exchange cash balance, and a cash jama, which moves no metal, is received.
+                bool isIncomeCash = selectedToken.FinePaid > selectedToken.FineGold || selectedToken.TransactionType == "Cash Jama (Credit)";
                 string cashLabel = isIncomeCash ? "CASH RECEIVED" : "CASH PAID";
                 // Left-aligning the label to 14 characters matches the cash line. The bank line is
                 // left out when BankAmount is zero or below.

@@ -111,7 +111,11 @@ namespace LanleRen.WPF.Dialogs
                     RawSilverFine = RawSilverFine
                 });
             }
-            catch {
+            catch (Exception ex)
+            {
+                // Nothing was stored, so the dialog stays open to retry or cancel.
+                MessageBox.Show("Opening balances could not be saved: " + ex.Message, "Save Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             // Universal non-blocking transient premium toast notification (Self-healing auto-close in 1.8 seconds)

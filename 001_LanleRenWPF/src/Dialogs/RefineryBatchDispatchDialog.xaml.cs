@@ -85,10 +85,9 @@ namespace LanleRen.WPF.Dialogs
         private void LoadMetalVaultEntries()
         {
             string prefix = _isSilver ? "MELT-SILVER" : "MELT-GOLD";
-            // The batch number is rebuilt on every mode switch with minute precision
-            // (prefix-yyyyMMdd-HHmm). Two batches of the same metal in the same minute get the
-            // same number.
-            BatchNo = $"{prefix}-{DateTime.Now:yyyyMMdd-HHmm}";
+            // The batch number is rebuilt on every mode switch with second precision
+            // (prefix-yyyyMMdd-HHmmss), so batches of the same metal in one minute stay apart.
+            BatchNo = $"{prefix}-{DateTime.Now:yyyyMMdd-HHmmss}";
             if (TxtBatchNo != null) TxtBatchNo.Text = BatchNo;
             if (TxtTitle != null)
             {

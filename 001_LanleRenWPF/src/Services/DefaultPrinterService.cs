@@ -11,8 +11,8 @@ namespace LanleRen.WPF.Services
     {
         public static void PrintText(string jobName, string text)
         {
-            var server = new LocalPrintServer();
-            PrintQueue? queue = server.DefaultPrintQueue;
+            using var server = new LocalPrintServer();
+            using PrintQueue? queue = server.DefaultPrintQueue;
             if (queue == null) throw new InvalidOperationException("No default Windows printer is configured.");
 
             // The queue is refreshed so that the status flags describe the printer now rather than

@@ -22,7 +22,7 @@ namespace LanleRen.WPF.Views
 
         private void LoadData()
         {
-            try { CardGrid.ItemsSource = _cardService.GetAllCards(); } catch { }
+            try { CardGrid.ItemsSource = _cardService.GetAllCards(); } catch (Exception ex) { MessageBox.Show("Could not load cards: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
 
         private void PrintCard_Click(object sender, RoutedEventArgs e)
@@ -33,7 +33,7 @@ namespace LanleRen.WPF.Views
                 // with a zero net weight.
                 decimal.TryParse(TxtCardWeight.Text, out decimal netWt);
                 var card = new CustomerCard {
-                    CardNumber = "CARD-" + DateTime.Now.ToString("yyyyMMdd-HHmm"),
+                    CardNumber = "CARD-" + DateTime.Now.ToString("yyyyMMdd-HHmmssfff"),
                     CustomerName = TxtCardCustomer.Text,
                     ItemDetails = TxtCardItem.Text,
                     HUIDCode = TxtCardHuid.Text,

@@ -27,7 +27,7 @@ namespace LanleRen.WPF.Views
         {
             _service = new LedgerService();
             _grid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, CanUserAddRows = false, SelectionMode = DataGridSelectionMode.Single, SelectionUnit = DataGridSelectionUnit.FullRow, Margin = new Thickness(0, 12, 0, 0) };
-            _search = new ComboBox { Width = 430, Height = 42, FontSize = 14, IsEditable = true, IsTextSearchEnabled = true, DisplayMemberPath = "LedgerName", VerticalContentAlignment = System.Windows.VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0), ToolTip = "Select or type customer name/mobile" };
+            _search = new ComboBox { Width = 430, Height = 42, FontSize = 14, IsEditable = true, IsTextSearchEnabled = false, DisplayMemberPath = "LedgerName", VerticalContentAlignment = System.Windows.VerticalAlignment.Center, Padding = new Thickness(10, 0, 10, 0), ToolTip = "Select or type customer name/mobile" };
             _all = new List<CustomerLedgerSummary>();
             _openCustomer = openCustomer;
 

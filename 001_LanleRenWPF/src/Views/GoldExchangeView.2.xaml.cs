@@ -253,7 +253,10 @@ namespace LanleRen.WPF.Views
 
                 CalculateLiveStockAndCash();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Saved balances, rates and records could not be loaded: " + ex.Message, "Load Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
@@ -988,7 +991,7 @@ namespace LanleRen.WPF.Views
                 FinePaid = paid,
                 PurchaseRateMaster = pRate,
                 SaleRateMaster = sRate,
-                ActiveRateMaster = activeRateMaster,
+                ActiveRateMaster = exchangeRate,
                 Amount = amount,
                 Charges = charges,
                 TotalPaidCash = total,
@@ -1291,9 +1294,9 @@ namespace LanleRen.WPF.Views
         }
 
         /// <summary>
-        /// Stores the rate for the active metal and always copies it into the purchase form. Only
-        /// typing saves to the database; code changes such as the metal toggle or live rates do not
-        /// write here.
+        /// Stores the rate for the active metal and copies it into the purchase form, unless a
+        /// purchase rate was typed there. Only typing saves to the database; code changes such as
+        /// the metal toggle or live rates do not write here.
         /// </summary>
         private void TxtMasterPurchaseRate_TextChanged(object sender, TextChangedEventArgs e)
         {
@@ -1303,7 +1306,7 @@ namespace LanleRen.WPF.Views
                 else _lastGoldPurchaseRate = TxtMasterPurchaseRate.Text;
                 
                 // Sync default rates in secondary forms
-                if (TxtPurchaseRate != null) TxtPurchaseRate.Text = TxtMasterPurchaseRate.Text;
+                if (TxtPurchaseRate != null && !_userOverrodePurchaseRate) TxtPurchaseRate.Text = TxtMasterPurchaseRate.Text;
 
                 if (TxtMasterPurchaseRate.IsKeyboardFocusWithin)
                 {
@@ -1325,7 +1328,7 @@ namespace LanleRen.WPF.Views
                 else _lastGoldSaleRate = TxtMasterSaleRate.Text;
 
                 // Sync default rates in secondary forms
-                if (TxtSaleRate != null) TxtSaleRate.Text = TxtMasterSaleRate.Text;
+                if (TxtSaleRate != null && !_userOverrodeSaleRate) TxtSaleRate.Text = TxtMasterSaleRate.Text;
 
                 if (TxtMasterSaleRate.IsKeyboardFocusWithin)
                 {
@@ -1839,10 +1842,12 @@ namespace LanleRen.WPF.Views
         /// <summary>
         /// Clears the manual overrides so fine paid and the rate follow the calculation again, and
         /// the rate restarts from the master purchase rate. Writing 0.00 to total cash also ends
-        /// reverse mode through its TextChanged handler.
+        /// reverse mode through its TextChanged handler. A token loaded for edit is let go, so the
+        /// next save creates a new entry.
         /// </summary>
         private void Clear_Click(object sender, RoutedEventArgs e)
         {
+            _editingRecord = null;
             _userOverrodeFinePaid = false;
             _userOverrodeGoldRate = false;
             if (TxtRawWeight != null) TxtRawWeight.Text = "0.000";
@@ -1980,7 +1985,7 @@ namespace LanleRen.WPF.Views
                 $"{metalName} exchange completed. Raw: {rec.RawWeight:F3} g | Tunch: {rec.TunchPercent:F2}% | Fine yield: {rec.FineGold:F3} g | Fine paid/given: {rec.FinePaid:F3} g | Cash: Rs. {rec.TotalPaidCash:N2}{bankSuffix}",
                 ChkExchangeWhatsApp?.IsChecked == true);
 
-            NotificationToast.ShowToast(Window.GetWindow(this), "Saved Successfully! ✅", $"{metalName} Exchange token {TxtTokenNo.Text} saved to register.");
+            NotificationToast.ShowToast(Window.GetWindow(this), "Saved Successfully! ✅", $"{metalName} Exchange token {rec.TokenNo} saved to register.");
 
             // Printing must come before GenerateNextToken and Clear_Click. It prints the last
             // record of the current metal, which is the one just appended. Edited tokens are not
@@ -2108,6 +2113,7 @@ namespace LanleRen.WPF.Views
                     UpdateSubModeUI("SALEPURCHASE");
                     SelectCustomer(CmbSaleCustomer);
                     TxtSaleFineWeight.Text = record.FinePaid.ToString("F3");
+                    _userOverrodeSaleRate = true;
                     TxtSaleRate.Text = record.GoldRate.ToString("F2");
                     ChkSaleIncludeBank.IsChecked = record.BankAmount > 0;
                     TxtSaleBankAmount.Text = record.BankAmount.ToString("F2");
@@ -2117,6 +2123,7 @@ namespace LanleRen.WPF.Views
                     UpdateSubModeUI("SALEPURCHASE");
                     SelectCustomer(CmbPurchaseCustomer);
                     TxtPurchaseFineWeight.Text = record.FineGold.ToString("F3");
+                    _userOverrodePurchaseRate = true;
                     TxtPurchaseRate.Text = record.GoldRate.ToString("F2");
                     ChkPurchaseIncludeBank.IsChecked = record.BankAmount > 0;
                     TxtPurchaseBankAmount.Text = record.BankAmount.ToString("F2");
@@ -2143,6 +2150,9 @@ namespace LanleRen.WPF.Views
                     TxtRawWeight.Text = record.RawWeight.ToString("F3");
                     TxtTunchPercent.Text = record.TunchPercent.ToString("F2");
                     TxtFinePaid.Text = record.FinePaid.ToString("F3");
+                    // The stored rate counts as typed, so recalculation keeps it instead of the
+                    // current master rate.
+                    _userOverrodeGoldRate = true;
                     TxtGoldRate.Text = record.GoldRate.ToString("F2");
                     TxtCharges.Text = record.Charges.ToString("F2");
                     ChkExchangeIncludeBank.IsChecked = record.BankAmount > 0;
@@ -2158,14 +2168,15 @@ namespace LanleRen.WPF.Views
         }
 
         /// <summary>
-        /// A new record is saved under the current metal and appended to that metal's list. Success
-        /// means the service gave it an Id.
+        /// A new record is saved under the current metal and, only once the service gave it an Id,
+        /// appended to that metal's list. The header then shows the next free token, since any
+        /// entry type may have taken the one it showed.
         /// </summary>
         private bool PersistRecord(GoldExchangeRecord record)
         {
             if (_editingRecord == null)
             {
-                _exchangeService.SaveRecord(record, _isSilverMode);
+                if (_exchangeService.SaveRecord(record, _isSilverMode) <= 0) return false;
                 if (_isSilverMode)
                 {
                     SilverExchangeRecords.Add(record);
@@ -2176,6 +2187,7 @@ namespace LanleRen.WPF.Views
                     GoldExchangeRecords.Add(record);
                     _dailyTokenCounterGold++;
                 }
+                GenerateNextToken();
                 return record.Id > 0;
             }
 
@@ -2212,7 +2224,7 @@ namespace LanleRen.WPF.Views
 
             var liveDlg = new OpeningStockAdjustmentDialog(
                 _currentLiveCash, _currentLiveFineGold, _currentLiveFineSilver,
-                0, 0, 0, 0);
+                _openingRawGold, _openingRawGoldFine, _openingRawSilver, _openingRawSilverFine);
             liveDlg.Owner = Window.GetWindow(this);
 
             if (liveDlg.ShowDialog() == true)
@@ -2287,13 +2299,16 @@ namespace LanleRen.WPF.Views
                 {
                     using var conn = LanleRen.Core.Database.DatabaseContext.GetConnection();
                     // Inserts a new row, because loading takes the highest Id, so the latest
-                    // adjustment wins. Raw stock columns are written as zero.
+                    // adjustment wins. Raw stock columns keep the current raw opening stock.
                     conn.Execute(@"
                             INSERT INTO OpeningBalances (BalanceDate, CashBalance, FineGoldStock, FineSilverStock, RawGoldStock, RawGoldFine, RawSilverStock, RawSilverFine)
                             VALUES (@BalanceDate, @CashBalance, @FineGoldStock, @FineSilverStock, @RawGoldStock, @RawGoldFine, @RawSilverStock, @RawSilverFine)",
-                        new { BalanceDate = DateTime.Now.ToString("yyyy-MM-dd"), CashBalance = _openingCash, FineGoldStock = _openingFineGold, FineSilverStock = _openingFineSilver, RawGoldStock = 0m, RawGoldFine = 0m, RawSilverStock = 0m, RawSilverFine = 0m });
+                        new { BalanceDate = DateTime.Now.ToString("yyyy-MM-dd"), CashBalance = _openingCash, FineGoldStock = _openingFineGold, FineSilverStock = _openingFineSilver, RawGoldStock = _openingRawGold, RawGoldFine = _openingRawGoldFine, RawSilverStock = _openingRawSilver, RawSilverFine = _openingRawSilverFine });
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    NotificationToast.ShowToast(Window.GetWindow(this), "Save Failed", "Opening balances could not be saved: " + ex.Message);
+                }
 
                 CalculateLiveStockAndCash();
             }

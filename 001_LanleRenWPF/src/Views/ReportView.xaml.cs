@@ -193,7 +193,8 @@ namespace LanleRen.WPF.Views
             var sb=new StringBuilder(); sb.AppendLine(string.Join(",", _grid.Columns.Select(c=>Csv(c.Header?.ToString()??"")))); foreach(var row in _rows) sb.AppendLine(string.Join(",", row.Values.Select(Csv)));
             // A UTF-8 byte order mark is written so that Excel detects the encoding when it opens
             // the CSV.
-            File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true)); MessageBox.Show("Excel-compatible report exported successfully.","Reports",MessageBoxButton.OK,MessageBoxImage.Information);
+            try{ File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true)); MessageBox.Show("Excel-compatible report exported successfully.","Reports",MessageBoxButton.OK,MessageBoxImage.Information); }
+            catch(Exception ex){ MessageBox.Show("Failed to export report: "+ex.Message,"Reports",MessageBoxButton.OK,MessageBoxImage.Error); }
         }
         /// <summary>
         /// The grid visual is printed as it is currently rendered, with the title as the print job

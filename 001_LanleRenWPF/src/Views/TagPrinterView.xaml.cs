@@ -25,7 +25,10 @@ namespace LanleRen.WPF.Views
             {
                 TagGrid.ItemsSource = _tagService.GetAllTags();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not load tags: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void PrintTag_Click(object sender, RoutedEventArgs e)
@@ -39,7 +42,7 @@ namespace LanleRen.WPF.Views
 
                 var tag = new JewelryTag
                 {
-                    ItemCode = "TG-" + DateTime.Now.ToString("ddHHmm"),
+                    ItemCode = "TG-" + DateTime.Now.ToString("yyMMddHHmmssfff"),
                     ItemName = TxtTagItem.Text,
                     HUIDCode = TxtTagHuid.Text,
                     GrossWeight = gross,

@@ -39,7 +39,10 @@ namespace LanleRen.WPF.Views
                     CmbCustomerLedger.SelectedIndex = 0;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Customer ledgers could not be loaded: " + ex.Message, "Load Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void CmbCustomerLedger_SelectionChanged(object sender, SelectionChangedEventArgs e)
