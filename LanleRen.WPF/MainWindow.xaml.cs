@@ -107,21 +107,21 @@ namespace LanleRen.WPF
 
                 // N0 rounds to whole rupees with the current culture's grouping. For example,
                 // 71234.6 shows as "Rs 71,235 / 10g" when the culture uses comma grouping.
-                if (TxtMxcGoldRate != null) TxtMxcGoldRate.Text = $"Rs {gold.LastPrice:N0} / 10g";
-                if (TxtMxcSilverRate != null) TxtMxcSilverRate.Text = $"Rs {silver.LastPrice:N0} / kg";
-                if (TxtMxcGoldHigh != null) TxtMxcGoldHigh.Text = $"High: Rs {gold.HighPrice:N0}";
-                if (TxtMxcGoldLow != null) TxtMxcGoldLow.Text = $"Low: Rs {gold.LowPrice:N0}";
-                if (TxtMxcSilverHigh != null) TxtMxcSilverHigh.Text = $"High: Rs {silver.HighPrice:N0}";
-                if (TxtMxcSilverLow != null) TxtMxcSilverLow.Text = $"Low: Rs {silver.LowPrice:N0}";
+                if (TxtMcxGoldRate != null) TxtMcxGoldRate.Text = $"Rs {gold.LastPrice:N0} / 10g";
+                if (TxtMcxSilverRate != null) TxtMcxSilverRate.Text = $"Rs {silver.LastPrice:N0} / kg";
+                if (TxtMcxGoldHigh != null) TxtMcxGoldHigh.Text = $"High: Rs {gold.HighPrice:N0}";
+                if (TxtMcxGoldLow != null) TxtMcxGoldLow.Text = $"Low: Rs {gold.LowPrice:N0}";
+                if (TxtMcxSilverHigh != null) TxtMcxSilverHigh.Text = $"High: Rs {silver.HighPrice:N0}";
+                if (TxtMcxSilverLow != null) TxtMcxSilverLow.Text = $"Low: Rs {silver.LowPrice:N0}";
 
-                if (TxtMxcRateStatus != null)
+                if (TxtMcxRateStatus != null)
                 {
-                    TxtMxcRateStatus.Foreground = new System.Windows.Media.SolidColorBrush(
+                    TxtMcxRateStatus.Foreground = new System.Windows.Media.SolidColorBrush(
                         System.Windows.Media.Color.FromRgb(16, 185, 129));
-                    TxtMxcRateStatus.Text = $"LIVE - Checked {System.DateTime.Now:hh:mm:ss tt}";
-                    if (TxtMxcMarketTick != null)
+                    TxtMcxRateStatus.Text = $"LIVE - Checked {System.DateTime.Now:hh:mm:ss tt}";
+                    if (TxtMcxMarketTick != null)
                     {
-                        TxtMxcMarketTick.Text = "Market tick: " + gold.UpdatedText;
+                        TxtMcxMarketTick.Text = "Market tick: " + gold.UpdatedText;
                     }
                 }
             }
@@ -131,22 +131,22 @@ namespace LanleRen.WPF
                 Services.LiveRateSettings saved = _liveRateService.GetSettings();
                 // On failure, the label shows the last stored price when it is above zero.
                 // Otherwise it shows "Error/Blocked", so a zero price is never shown as a rate.
-                if (TxtMxcGoldRate != null)
+                if (TxtMcxGoldRate != null)
                 {
-                    TxtMxcGoldRate.Text = saved.GoldLastPrice > 0 ? $"Rs {saved.GoldLastPrice:N0} / 10g" : "Error/Blocked";
+                    TxtMcxGoldRate.Text = saved.GoldLastPrice > 0 ? $"Rs {saved.GoldLastPrice:N0} / 10g" : "Error/Blocked";
                 }
-                if (TxtMxcSilverRate != null)
+                if (TxtMcxSilverRate != null)
                 {
-                    TxtMxcSilverRate.Text = saved.SilverLastPrice > 0 ? $"Rs {saved.SilverLastPrice:N0} / kg" : "Error/Blocked";
+                    TxtMcxSilverRate.Text = saved.SilverLastPrice > 0 ? $"Rs {saved.SilverLastPrice:N0} / kg" : "Error/Blocked";
                 }
-                if (TxtMxcRateStatus != null)
+                if (TxtMcxRateStatus != null)
                 {
-                    TxtMxcRateStatus.Foreground = new System.Windows.Media.SolidColorBrush(
+                    TxtMcxRateStatus.Foreground = new System.Windows.Media.SolidColorBrush(
                         System.Windows.Media.Color.FromRgb(248, 113, 113));
-                    TxtMxcRateStatus.Text = $"OFFLINE - Checked {System.DateTime.Now:hh:mm:ss tt}";
-                    if (TxtMxcMarketTick != null)
+                    TxtMcxRateStatus.Text = $"OFFLINE - Checked {System.DateTime.Now:hh:mm:ss tt}";
+                    if (TxtMcxMarketTick != null)
                     {
-                        TxtMxcMarketTick.Text = "Last saved rate shown";
+                        TxtMcxMarketTick.Text = "Last saved rate shown";
                     }
                 }
             }
