@@ -118,11 +118,11 @@ namespace LanleRen.WPF.Dialogs
             decimal runningStock = _isSilverMode ? _openingFineSilver : _openingFineGold;
             
             // Sort register by entry time ascending to calculate running balance
-            var register_list_sorted = coll.OrderBy(x => x.EntryTime).ThenBy(x => x.TokenNo).ToList();
+            var sortedRecords = coll.OrderBy(x => x.EntryTime).ThenBy(x => x.TokenNo).ToList();
             // Balances run over the whole collection before any filter, so a filtered row still
             // shows the cash and stock after every earlier entry, not just the visible ones. The
             // TokenNo tie-break keeps entries with the same EntryTime in a fixed order.
-            foreach (var entry in register_list_sorted)
+            foreach (var entry in sortedRecords)
             {
                 // Update Stock
                 if (entry.TransactionType == "Purchase" || entry.TransactionType == "Metal Jama (Credit)")

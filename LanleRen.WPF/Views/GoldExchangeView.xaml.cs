@@ -1374,9 +1374,9 @@ namespace LanleRen.WPF.Views
                 decimal.TryParse(TxtGoldRate.Text, out decimal rate);
                 decimal.TryParse(TxtCharges.Text, out decimal charges);
 
-                if (forceSaleMode && TxtMasterSaleRate != null && decimal.TryParse(TxtMasterSaleRate.Text, out decimal siteSale))
+                if (forceSaleMode && TxtMasterSaleRate != null && decimal.TryParse(TxtMasterSaleRate.Text, out decimal masterSaleRate))
                 {
-                    rate = siteSale;
+                    rate = masterSaleRate;
                 }
 
                 decimal divisor = _isSilverMode ? 1000m : 10m;
