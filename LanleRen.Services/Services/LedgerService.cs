@@ -253,10 +253,6 @@ public class LedgerService
     }
 
     private sealed record Movement(decimal FineDr, decimal FineCr, decimal CashReceived, decimal CashPaid, decimal BankReceived, decimal BankPaid, decimal OutstandingFineDelta, decimal OutstandingCashDelta, bool IsSettled);
-    /// <summary>
-    /// Dynamic rows are converted by hand in GetCustomerSummaries, so this class is not read there.
-    /// </summary>
-    private sealed class JournalTotalRaw { public long LedgerId { get; set; } public double GoldFine { get; set; } public double SilverFine { get; set; } public double Cash { get; set; } }
     private sealed class JournalTotal { public int LedgerId { get; set; } public decimal GoldFine { get; set; } public decimal SilverFine { get; set; } public decimal Cash { get; set; } }
     private sealed class JournalRow { public int Id { get; set; } public string TransactionDate { get; set; } = ""; public string? TokenNo { get; set; } public string? Particulars { get; set; } public long IsSilver { get; set; } public long IsSettled { get; set; } public decimal Rate { get; set; } public decimal FineWeight { get; set; } public decimal FineDr { get; set; } public decimal FineCr { get; set; } public decimal CashReceived { get; set; } public decimal CashPaid { get; set; } public decimal BankReceived { get; set; } public decimal BankPaid { get; set; } public decimal OutstandingFineDelta { get; set; } public decimal OutstandingCashDelta { get; set; } }
 }
