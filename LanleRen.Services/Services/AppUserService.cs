@@ -105,7 +105,7 @@ public sealed class AppUserService
         {
             return false;
         }
-        return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+        return CryptographicOperations.FixedTimeEquals(
             Encoding.UTF8.GetBytes(a), Encoding.UTF8.GetBytes(b));
     }
 }
