@@ -11,8 +11,6 @@ namespace LanleRen.WPF
         private Views.DashboardView? _dashboardView;
         private Views.HUIDBillingView? _billingView;
         private Views.GoldExchangeView? _goldExchangeView;
-        private Views.TagPrinterView? _tagView;
-        private Views.CardGeneratorView? _cardView;
         private Views.CustomersView? _customersView;
         private Views.LedgerMasterView? _ledgerMasterView;
         private Views.CustomerSummaryView? _customerSummaryView;
