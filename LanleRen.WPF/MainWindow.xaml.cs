@@ -419,7 +419,7 @@ namespace LanleRen.WPF
 
         private void UpdateActiveNavHighlight(string viewName)
         {
-            var deactiveBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
+            var inactiveBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
             var activeBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 58, 138)); // #1E3A8A
             var goldBorder = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(245, 158, 11)); // #F59E0B
 
@@ -430,8 +430,8 @@ namespace LanleRen.WPF
             {
                 if (btn != null)
                 {
-                    btn.Background = deactiveBrush;
-                    btn.BorderBrush = deactiveBrush;
+                    btn.Background = inactiveBrush;
+                    btn.BorderBrush = inactiveBrush;
                     btn.BorderThickness = new System.Windows.Thickness(0);
                 }
             }
